@@ -225,7 +225,7 @@ namespace IBM.Data.Prireria
 					}
 
 					Log("Checking Provider Factory Support: ");
-					String nodeFactory = "/configuration/system.data/IfxProviderFactories/*";
+					String nodeFactory = "/configuration/system.data/DbProviderFactories/*";
 					XmlNodeList factoryNodes = configDoc.SelectNodes(nodeFactory);
 					foreach (XmlNode fn in factoryNodes)
 					{
@@ -1328,7 +1328,7 @@ namespace IBM.Data.Prireria
 
 		string GetPRIRERIADIR()
 		{
-			string prireriadir = string.Empty;
+			string prireriadir = GetEnvironmentVariable("PRIRERIADIR");
 			DirectoryInfo dir = null;
 			
 			Log("GetPRIRERIAPath");
@@ -1339,8 +1339,8 @@ namespace IBM.Data.Prireria
 				return _PRIRERIADIR;
 			}
 
-			// prireriadir is still the empty string set above, so this check never passes and the
-			// search falls through to the location of this program.
+			// Then the environment variable; when unset or missing, the search falls through to the
+			// location of this program.
 			if (prireriadir  != null ) 
 			{
 				if (prireriadir != string.Empty)
@@ -1643,9 +1643,8 @@ namespace IBM.Data.Prireria
 			Log("Removing provider factory support for " + invariant);
 
 			XmlNodeList dbProviderFactoriesChildren = dbProviderFactoriesElem.ChildNodes;
-			// This loop keeps going after RemoveChild instead of restarting. In the live list the
-			// node after a removed one takes index i and is not examined in this pass, so two
-			// adjacent matching entries leave the second in place.
+			// In the live list the node after a removed one takes index i, so i steps back after
+			// each removal and two adjacent matching entries both go.
 			for (int i = 0; i < dbProviderFactoriesChildren.Count; i ++)
 			{
 				XmlElement addElem = dbProviderFactoriesChildren[i] as XmlElement;
@@ -1662,6 +1661,7 @@ namespace IBM.Data.Prireria
 							Log("Found factory: ");
 							Log(addElem.OuterXml,true);
 							dbProviderFactoriesElem.RemoveChild(addElem);
+							i--;
 							Log("Node removed.");
 						}
 					}
