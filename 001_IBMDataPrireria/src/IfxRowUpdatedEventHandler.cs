@@ -1,0 +1,4 @@
+namespace IBM.Data.Prireria
+{
+	public delegate void IfxRowUpdatedEventHandler(object sender, IfxRowUpdatedEventArgs e);
+}

@@ -1,0 +1,4 @@
+namespace IBM.Data.Prireria
+{
+	public delegate void IfxRowUpdatingEventHandler(object sender, IfxRowUpdatingEventArgs e);
+}
