@@ -245,7 +245,7 @@ namespace IBM.Data.Prireria
 
 		/// <summary>
 		/// Throws the client's diagnostics for a failed call as an IfxException; a success with
-		/// information returns. A SQLSTATE of class 08 marks the link as gone.
+		/// information returns. A SQLSTATE of class 08 in any record marks the link as gone.
 		/// </summary>
 		internal void HandleError(IntPtr handle, Ifx32.SQL_HANDLE handleType, Ifx32.RETCODE rc)
 		{
@@ -271,11 +271,11 @@ namespace IBM.Data.Prireria
 					message += Environment.NewLine;
 				}
 				message += text.ToString();
+				if (state.ToString().StartsWith("08") && (_dbcWrapper != null))
+					_dbcWrapper.isConnectionDead = true;
 			}
 			if (message.Length == 0)
 				message = "The call-level client returned " + rc + ".";
-			if (sqlState.StartsWith("08") && (_dbcWrapper != null))
-				_dbcWrapper.isConnectionDead = true;
 			throw new IfxException(message, sqlState, nativeError);
 		}
 	}

@@ -21,7 +21,7 @@ namespace Prireria.Tests
 
 		public IfxNmpCfgTests()
 		{
-			Process.Start("bash", Path.Combine(Root, "stubs", "windows.sh") + " " + windows).WaitForExit();
+			LayOut(windows);
 			csdk = Path.Combine(windows, "csdk");
 			Directory.CreateDirectory(Path.Combine(csdk, "bin", "netf20"));
 		}
@@ -29,6 +29,11 @@ namespace Prireria.Tests
 		public void Dispose()
 		{
 			Directory.Delete(windows, true);
+		}
+
+		internal static void LayOut(string windows)
+		{
+			Process.Start("bash", Path.Combine(Root, "stubs", "windows.sh") + " " + windows).WaitForExit();
 		}
 
 		private static string FindRoot(string folder)
