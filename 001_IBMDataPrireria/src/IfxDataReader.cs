@@ -227,12 +227,6 @@ namespace IBM.Data.Prireria
 				trace.ApiExit();
 		}
 
-		protected override void Dispose(bool disposing)
-		{
-			Close();
-			base.Dispose(disposing);
-		}
-
 		/// <summary>
 		/// The type a column's values take, after its SQL type.
 		/// </summary>
