@@ -290,16 +290,11 @@ namespace IBM.Data.Prireria
 				throw new InvalidOperationException("ExecuteReader requires a connection.");
 			connection.CheckState("ExecuteReader");
 
-			IntPtr hdbc = connection._dbcWrapper.hdbc;
-			IntPtr hstmt;
-			Ifx32.RETCODE rc = Ifx32.SQLAllocHandle(Ifx32.SQL_HANDLE.STMT, hdbc, out hstmt);
-			if (rc != Ifx32.RETCODE.SUCCESS)
-				connection.HandleError(hdbc, Ifx32.SQL_HANDLE.DBC, rc);
-
+			IntPtr hstmt = connection.AllocStatement();
 			List<IntPtr> buffers = new List<IntPtr>();
 			try
 			{
-				rc = Ifx32.SQLSetStmtAttrW(hstmt, Ifx32.SQL_ATTR.QUERY_TIMEOUT, (IntPtr)commandTimeout, 0);
+				Ifx32.RETCODE rc = Ifx32.SQLSetStmtAttrW(hstmt, Ifx32.SQL_ATTR.QUERY_TIMEOUT, (IntPtr)commandTimeout, 0);
 				if (rc != Ifx32.RETCODE.SUCCESS)
 					connection.HandleError(hstmt, Ifx32.SQL_HANDLE.STMT, rc);
 				for (int i = 0; i < parameters.Count; i++)

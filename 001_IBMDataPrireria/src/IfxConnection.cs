@@ -234,6 +234,18 @@ namespace IBM.Data.Prireria
 				throw new InvalidOperationException(method + " requires an open connection.");
 		}
 
+		/// <summary>
+		/// A new statement handle on this connection; the caller frees it.
+		/// </summary>
+		internal IntPtr AllocStatement()
+		{
+			IntPtr hstmt;
+			Ifx32.RETCODE rc = Ifx32.SQLAllocHandle(Ifx32.SQL_HANDLE.STMT, _dbcWrapper.hdbc, out hstmt);
+			if (rc != Ifx32.RETCODE.SUCCESS)
+				HandleError(_dbcWrapper.hdbc, Ifx32.SQL_HANDLE.DBC, rc);
+			return hstmt;
+		}
+
 		internal int GetConnectAttr(Ifx32.SQL_ATTR attribute, Ifx32.HANDLER handler)
 		{
 			int value, length;

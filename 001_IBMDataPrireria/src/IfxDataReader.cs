@@ -379,12 +379,8 @@ namespace IBM.Data.Prireria
 		/// </summary>
 		private ArrayList GetPrimaryKeys(string table)
 		{
-			IntPtr keyStmt;
-			IntPtr hdbc = connection._dbcWrapper.hdbc;
-			Ifx32.RETCODE rc = Ifx32.SQLAllocHandle(Ifx32.SQL_HANDLE.STMT, hdbc, out keyStmt);
-			if (rc != Ifx32.RETCODE.SUCCESS)
-				connection.HandleError(hdbc, Ifx32.SQL_HANDLE.DBC, rc);
-			rc = Ifx32.SQLPrimaryKeysW(keyStmt, null, 0, null, 0, table, -3);
+			IntPtr keyStmt = connection.AllocStatement();
+			Ifx32.RETCODE rc = Ifx32.SQLPrimaryKeysW(keyStmt, null, 0, null, 0, table, -3);
 			if (rc != Ifx32.RETCODE.SUCCESS)
 			{
 				try
