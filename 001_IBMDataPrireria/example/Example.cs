@@ -18,7 +18,10 @@ namespace IBM.Data.Prireria.Example
 				connection.Open();
 				new IfxCommand("DROP TABLE IF EXISTS example_item", connection).ExecuteNonQuery();
 				new IfxCommand("CREATE TABLE example_item (id INT PRIMARY KEY, name VARCHAR(40))", connection).ExecuteNonQuery();
-				new IfxCommand("INSERT INTO example_item VALUES (1, 'first'), (2, 'second')", connection).ExecuteNonQuery();
+				IfxCommand insert = new IfxCommand("INSERT INTO example_item VALUES (?, ?), (?, ?)", connection);
+				foreach (object value in new object[] { 1, "first", 2, "second" })
+					insert.Parameters.Add(new IfxParameter { Value = value });
+				insert.ExecuteNonQuery();
 
 				IfxDataAdapter adapter = new IfxDataAdapter("SELECT id, name FROM example_item ORDER BY id", connection);
 				adapter.UpdateCommand = new IfxCommand("UPDATE example_item SET name = ? WHERE id = ?", connection);

@@ -27,7 +27,7 @@ namespace Prireria.Tests
 			connection.Open();
 			Execute("DROP TABLE IF EXISTS item");
 			Execute("CREATE TABLE item (id INT PRIMARY KEY, name VARCHAR(40), price NUMERIC(10,2))");
-			Execute("INSERT INTO item VALUES (1, 'one', 1.50), (2, 'two', NULL), (3, 'three', 3.00)");
+			Execute("INSERT INTO item VALUES (?, ?, ?), (?, ?, ?), (?, ?, ?)", 1, "one", 1.50m, 2, "two", DBNull.Value, 3, "three", 3.00m);
 		}
 
 		public void Dispose()
@@ -122,7 +122,7 @@ namespace Prireria.Tests
 			Assert.Equal("three,four,ten", Names(connection));
 
 			// a row gone from the server is not written, and the adapter says so
-			Execute("DELETE FROM item WHERE id = 4");
+			Execute("DELETE FROM item WHERE id = ?", 4);
 			table.Select("id = 4")[0]["name"] = "gone";
 			Assert.Throws<DBConcurrencyException>(() => adapter.Update(table));
 		}
@@ -187,7 +187,7 @@ namespace Prireria.Tests
 			{
 				other.Open();
 				IfxTransaction transaction = connection.BeginTransaction();
-				Execute("UPDATE item SET name = 'uno' WHERE id = 1");
+				Execute("UPDATE item SET name = ? WHERE id = ?", "uno", 1);
 				Assert.Equal("one,two,three", Names(other));
 				transaction.Commit();
 				Assert.Equal("uno,two,three", Names(other));
@@ -197,14 +197,14 @@ namespace Prireria.Tests
 
 				connection.BeginTransaction();
 				Assert.Throws<InvalidOperationException>(() => connection.BeginTransaction());
-				Execute("DELETE FROM item WHERE id = 1");
+				Execute("DELETE FROM item WHERE id = ?", 1);
 				connection.Close();
 				connection.Open();
 				transaction = connection.BeginTransaction();
-				Execute("DELETE FROM item WHERE id = 2");
+				Execute("DELETE FROM item WHERE id = ?", 2);
 				transaction.Rollback();
 				using (connection.BeginTransaction())
-					Execute("DELETE FROM item WHERE id = 3");
+					Execute("DELETE FROM item WHERE id = ?", 3);
 				Assert.Equal("uno,two,three", Names(other));
 			}
 		}
