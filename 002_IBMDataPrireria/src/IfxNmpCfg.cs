@@ -1483,10 +1483,11 @@ namespace IBM.Data.Prireria
 				{
 					// Removing and then appending keeps exactly one entry for this invariant, as
 					// long as case matches. Running register twice does not duplicate it, and the
-					// entry always moves to the end of DbProviderFactories.
+					// entry always moves to the end of DbProviderFactories. Unregister only removes.
 					RemoveProviderFactorySupport(dbProviderFactories,invariant);
 					// Add IBM's provider support element
-					AddProviderFactorySupportElement(configDoc, dbProviderFactories, displayName, invariant, description, CSHP_STRONG_NAME);
+					if (bRegister)
+						AddProviderFactorySupportElement(configDoc, dbProviderFactories, displayName, invariant, description, CSHP_STRONG_NAME);
 				}
 			}
 			catch (Exception e) 
@@ -1590,7 +1591,8 @@ namespace IBM.Data.Prireria
 				{
 					RemoveProviderFactorySupport(dbProviderFactories,invariant);
 					// Add IBM's provider support element
-					AddProviderFactorySupportElement(configDoc, dbProviderFactories, displayName, invariant, description, CSHP_STRONG_NAME);
+					if (bRegister)
+						AddProviderFactorySupportElement(configDoc, dbProviderFactories, displayName, invariant, description, CSHP_STRONG_NAME);
 				}
 			}
 			catch (Exception e) 

@@ -144,7 +144,8 @@ namespace Prireria.Tests
 			Assert.Equal(0, IfxNmpCfg("-unregister -level 3.0.0"));
 
 			Assert.Equal(new[] { "IBM.Data.Prireria", "IBM.Data.Prireria.3.1.0", "IBM.Data.Prireria", "IBM.Data.Prireria.3.1.0" }, Values(Config20, Identities));
-			Assert.Equal(new[] { "System.Data.Odbc", "IBM.Data.Prireria" }, Values(Config20, Factories));
+			Assert.Equal(new[] { "System.Data.Odbc" }, Values(Config20, Factories));
+			Assert.Equal(new[] { "System.Data.Odbc" }, Values(Config40, Factories));
 		}
 
 		[Fact]
