@@ -5,8 +5,8 @@
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
 windows=${STANDIN_WINDOWS:-/tmp/ifxnmpcfg-windows}
-exe="$here/002_IBMDataPrireria/src/bin/Release/net48/ifxnmpcfg.exe"
-[ -f "$exe" ] || dotnet build -c Release -v q "$here/002_IBMDataPrireria/src/ifxnmpcfg.csproj" >&2
+exe="$here/ifxnmpcfg/bin/Release/net48/ifxnmpcfg.exe"
+[ -f "$exe" ] || dotnet build -c Release -v q "$here/ifxnmpcfg/ifxnmpcfg.csproj" >&2
 [ -d "$windows" ] || bash "$here/stubs/windows.sh" "$windows"
 echo "stand-in Windows: $windows/Windows/Microsoft.NET/Framework" >&2
 MONO_REGISTRY_PATH="$windows/registry" exec mono "$exe" "$@"

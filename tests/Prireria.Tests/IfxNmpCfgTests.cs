@@ -45,7 +45,7 @@ namespace Prireria.Tests
 		{
 			// the tests' own configuration, bin/<configuration>/net48
 			string configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name;
-			string exe = Path.Combine(Root, "002_IBMDataPrireria", "src", "bin", configuration, "net48", "ifxnmpcfg.exe");
+			string exe = Path.Combine(Root, "ifxnmpcfg", "bin", configuration, "net48", "ifxnmpcfg.exe");
 			ProcessStartInfo start = new ProcessStartInfo("mono", exe + " " + arguments) { UseShellExecute = false, RedirectStandardOutput = true };
 			start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(windows, "registry");
 			start.EnvironmentVariables.Remove("PRIRERIADIR");
