@@ -35,7 +35,7 @@ namespace IBM.Data.Prireria
 			{
 				// turn auto-commit on or off
 				//
-				Ifx32.RETCODE rc = (Ifx32.RETCODE) IBM.Data.Common.UnsafeNativeMethods.Ifx32.SQLSetConnectAttrW(connection._dbcWrapper.hdbc, 102, (System.IntPtr) (value ? 1 : 0), -5);
+				Ifx32.RETCODE rc = Ifx32.SQLSetConnectAttrW(connection._dbcWrapper.hdbc, 102, (System.IntPtr) (value ? 1 : 0), -5);
 				if ((rc) != Ifx32.RETCODE.SUCCESS)
 				{
 					connection.HandleError(connection._dbcWrapper.hdbc, Ifx32.SQL_HANDLE.DBC, rc);
@@ -101,32 +101,30 @@ namespace IBM.Data.Prireria
 				// isolevel. Later reads skip the query.
 				if (this.isolevel == IsolationLevel.Unspecified)
 				{
-					System.Object LevelBuffer;
-
-					Ifx32.SQL_ISOLATION Level = (Ifx32.SQL_ISOLATION) connection.GetConnectAttr(Ifx32.SQL_ATTR.TXN_ISOLATION, Ifx32.HANDLER.THROW);
-					switch (Level)
+					Ifx32.SQL_ISOLATION level = (Ifx32.SQL_ISOLATION) connection.GetConnectAttr(Ifx32.SQL_ATTR.TXN_ISOLATION, Ifx32.HANDLER.THROW);
+					switch (level)
 					{
 						case Ifx32.SQL_ISOLATION.READ_UNCOMMITTED:
-							LevelBuffer = this.isolevel = System.Data.IsolationLevel.ReadUncommitted;
+							this.isolevel = System.Data.IsolationLevel.ReadUncommitted;
 							break;
 						case Ifx32.SQL_ISOLATION.READ_COMMITTED:
-							LevelBuffer = this.isolevel = System.Data.IsolationLevel.ReadCommitted;
+							this.isolevel = System.Data.IsolationLevel.ReadCommitted;
 							break;
 						case Ifx32.SQL_ISOLATION.REPEATABLE_READ:
-							LevelBuffer = this.isolevel = System.Data.IsolationLevel.RepeatableRead;
+							this.isolevel = System.Data.IsolationLevel.RepeatableRead;
 							break;
 						case Ifx32.SQL_ISOLATION.SERIALIZABLE:
-							LevelBuffer = this.isolevel = System.Data.IsolationLevel.Serializable;
+							this.isolevel = System.Data.IsolationLevel.Serializable;
 							break;
 						// A server level outside these four throws instead of being mapped.
 						default:
-							throw ODC.UnsupportedIsolationLevel(Level);
+							throw ODC.UnsupportedIsolationLevel(level);
 					}
 					if (ifxTrace != null)
 					{
 						ifxTrace.ApiExit () ;
 					}
-					return (System.Data.IsolationLevel)LevelBuffer;
+					return (isolevel);
 				}
 				if (ifxTrace != null)
 				{
@@ -176,7 +174,7 @@ namespace IBM.Data.Prireria
 
 			try
 			{
-				Ifx32.RETCODE ret = (Ifx32.RETCODE) IBM.Data.Common.UnsafeNativeMethods.Ifx32.SQLEndTran((Int16) 2, connection._dbcWrapper.hdbc, (short) 0);
+				Ifx32.RETCODE ret = Ifx32.SQLEndTran(Ifx32.SQL_HANDLE.DBC, connection._dbcWrapper.hdbc, 0);
 				if ((ret) != Ifx32.RETCODE.SUCCESS)
 				{
 					connection.HandleError(connection._dbcWrapper.hdbc, Ifx32.SQL_HANDLE.DBC, ret);
@@ -273,7 +271,7 @@ namespace IBM.Data.Prireria
 			try
 			{
 				// Same call as Commit except for the last argument, 1 here against 0 there.
-				Ifx32.RETCODE ret = (Ifx32.RETCODE) IBM.Data.Common.UnsafeNativeMethods.Ifx32.SQLEndTran((Int16) 2, connection._dbcWrapper.hdbc, (short) 1);
+				Ifx32.RETCODE ret = Ifx32.SQLEndTran(Ifx32.SQL_HANDLE.DBC, connection._dbcWrapper.hdbc, 1);
 				if ((ret) != Ifx32.RETCODE.SUCCESS)
 				{
 					connection.HandleError(connection._dbcWrapper.hdbc, Ifx32.SQL_HANDLE.DBC, ret);

@@ -74,7 +74,7 @@ namespace IBM.Data.Common
 			internal static extern RETCODE SQLGetConnectAttrW(IntPtr hdbc, SQL_ATTR attribute, out int value, int bufferLength, out int length);
 
 			[DllImport("odbc32.dll")]
-			internal static extern RETCODE SQLEndTran(short handleType, IntPtr handle, short completionType);
+			internal static extern RETCODE SQLEndTran(SQL_HANDLE handleType, IntPtr handle, short completionType);
 
 			[DllImport("odbc32.dll", CharSet = CharSet.Unicode)]
 			internal static extern RETCODE SQLGetDiagRecW(SQL_HANDLE handleType, IntPtr handle, short recNumber, StringBuilder sqlState, out int nativeError, StringBuilder messageText, short bufferLength, out short textLength);
