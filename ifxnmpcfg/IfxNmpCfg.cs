@@ -56,13 +56,13 @@ namespace IBM.Data.Prireria
 
 				_this = new IfxNmpCfg();
 
-				// The value is read before this process sets it to "1", so the restore on line 61
+				// The value is read before this process sets it to "1", so the restore after Run
 				// writes back what the caller had.
 				_NOGUIFROMSHIM = _this.GetEnvironmentVariable("COMPLUS_NoGuiFromShim");
 
 				// Set before Run so the runtime shim shows no GUI dialogs while arguments are
 				// parsed and files are touched. A ProgramExit during Run leaves this process with
-				// "1", so line 61 is skipped on that path.
+				// "1", so the restore after Run is skipped on that path.
 				SetEnvVariable("COMPLUS_NoGuiFromShim","1");
 			 
 				_this.Run(rgArgs);
@@ -73,9 +73,7 @@ namespace IBM.Data.Prireria
 			catch(Exception e) 
 			{
 				Console.WriteLine(e);
-				// -9999 is kept apart from the EXITRC codes, so a caller can tell an unexpected
-				// exception from a handled failure.
-				System.Environment.Exit(-9999);
+				System.Environment.Exit((int)EXITRC.EXIT_UNKNOWN_ERROR);
 			}
 		}
 		
@@ -187,11 +185,11 @@ namespace IBM.Data.Prireria
 				// If SYSTEMROOT is unset and no InstallRoot is known, dotnetroot is still empty or
 				// null here, and the paths become relative to the current directory.
 				tmpAssemblyDir =  dotnetroot + slash + "Assembly" + slash;
-				assemblyDir = tmpAssemblyDir + "GAC" + slash + "IBM.Data.Prireria";
+				assemblyDir = tmpAssemblyDir + "GAC" + slash + IFXNMPCFGConstants.PROVIDER_NAME;
 				// These hard-coded names are the GAC folders listed. The policy folder names are
 				// used as written and are not derived from the level.
 				assemblyPolicyDir = tmpAssemblyDir + "GAC" + slash + "policy.8.1.IBM.data.Prireria";
-				assemblyMsilDir = tmpAssemblyDir + "GAC_MSIL" + slash + "IBM.Data.Prireria";
+				assemblyMsilDir = tmpAssemblyDir + "GAC_MSIL" + slash + IFXNMPCFGConstants.PROVIDER_NAME;
 				assemblyAcfgDir = tmpAssemblyDir + "GAC_MSIL" + slash + "policy.9.1.IBM.data.Prireria";
 
 				DisplayDirectory( assemblyDir) ;
@@ -315,7 +313,7 @@ namespace IBM.Data.Prireria
 			if (subKey != null)
 			{
 				Log("Registry says Framework v1.1 is installed");
-				string cfg = _FWInstallRoot + "v1.1.4322" + Path.DirectorySeparatorChar + "CONFIG" + Path.DirectorySeparatorChar + "machine.config";
+				string cfg = _FWInstallRoot + "v" + IFXNMPCFGConstants.FW11_VERSION + Path.DirectorySeparatorChar + "CONFIG" + Path.DirectorySeparatorChar + "machine.config";
 				if (File.Exists(cfg))
 				{
 					this._FW11ConfigFile = cfg;
@@ -329,7 +327,7 @@ namespace IBM.Data.Prireria
 			if (subKey != null)
 			{
 				Log("Registry says Framework v2.0 is installed");
-				string cfg = _FWInstallRoot + "v2.0.50727" + Path.DirectorySeparatorChar + "CONFIG" + Path.DirectorySeparatorChar + "machine.config";
+				string cfg = _FWInstallRoot + "v" + IFXNMPCFGConstants.FW20_VERSION + Path.DirectorySeparatorChar + "CONFIG" + Path.DirectorySeparatorChar + "machine.config";
 
 				// LocalTesting is static and null, so this redirect to a local tree is off and the
 				// registry-derived path is used.
@@ -361,7 +359,7 @@ namespace IBM.Data.Prireria
 			if (subKey != null)
 			{
 				Log("Registry says Framework v4.0 is installed");
-				string cfg = _FWInstallRoot + "v4.0.30319" + Path.DirectorySeparatorChar + "CONFIG" + Path.DirectorySeparatorChar + "machine.config";
+				string cfg = _FWInstallRoot + "v" + IFXNMPCFGConstants.FW40_VERSION + Path.DirectorySeparatorChar + "CONFIG" + Path.DirectorySeparatorChar + "machine.config";
 
 				if (LocalTesting != null)
 				{
@@ -471,7 +469,7 @@ namespace IBM.Data.Prireria
 				String assemblyPolicyDir;
 				
 				tmpAssemblyDir =  sysdir + slash + "Assembly" + slash;
-				assemblyDir = tmpAssemblyDir + "GAC" + slash + "IBM.Data.Prireria";
+				assemblyDir = tmpAssemblyDir + "GAC" + slash + IFXNMPCFGConstants.PROVIDER_NAME;
 				assemblyAcfgDir = tmpAssemblyDir + "GAC" + slash + "policy.9.1.IBM.data.Prireria";
 
 
@@ -481,7 +479,7 @@ namespace IBM.Data.Prireria
 				bool fail1 = removeDirectory(assemblyPolicyDir);
 				bool fail2 = removeDirectory(assemblyAcfgDir);
 
-				assemblyDir = tmpAssemblyDir + "GAC_MSIL" + slash + "IBM.Data.Prireria";
+				assemblyDir = tmpAssemblyDir + "GAC_MSIL" + slash + IFXNMPCFGConstants.PROVIDER_NAME;
 				assemblyAcfgDir = tmpAssemblyDir + "GAC_MSIL" + slash + "policy.9.1.IBM.data.Prireria";
 
 				bool fail3 = removeDirectory(assemblyDir);
@@ -594,7 +592,7 @@ namespace IBM.Data.Prireria
 			}
 			if (iFWVersion == 4 ) 
 			{
-				SupportFactoryInMachineConfig_Fw40(configDoc, "4.0.0.0", bRegister);	
+				SupportFactoryInMachineConfig_Fw40(configDoc, IFXNMPCFGConstants.PROVIDERV9_GENERIC40, bRegister);	
 			}
 			
 			// Save it back where we got it
@@ -619,8 +617,8 @@ namespace IBM.Data.Prireria
 			// The 1.1 codeBase points to bin\netf11\specific and the 2.0 one to
 			// bin\netf20\specific, both under PRIRERIADIR. Example:
 			// "C:\CSDK\bin\netf20\specific\IBM.Data.Prireria.3.0.0.dll".
-			String provSpecificDLLName = prireriadir + slash + "bin" + slash + "netf11" + slash + "specific" + slash + BuildProviderSpecificDLLName(provLevel);
-			String provSpecificCodebase = prireriadir + slash + "bin" + slash + "netf20" + slash + "specific" + slash + BuildProviderSpecificDLLName(provLevel);
+			String provSpecificDLLName = prireriadir + slash + "bin" + slash + IFXNMPCFGConstants.VER11_DIR + slash + IFXNMPCFGConstants.PROVIDER_SPECIFIC_DIR + slash + BuildProviderSpecificDLLName(provLevel);
+			String provSpecificCodebase = prireriadir + slash + "bin" + slash + IFXNMPCFGConstants.VER20_DIR + slash + IFXNMPCFGConstants.PROVIDER_SPECIFIC_DIR + slash + BuildProviderSpecificDLLName(provLevel);
 			String provSpecificVersion11 = BuildProviderSpecificVersion11(provLevel);
 			String provSpecificVersion20 = BuildProviderSpecificVersion20(provLevel);
 
@@ -644,7 +642,7 @@ namespace IBM.Data.Prireria
 					// The first match wins.
 					if (e.Name.Trim().ToLower() == "runtime")  // Make case insensitive just in case
 					{
-						runtimeElement = e as XmlElement;
+						runtimeElement = e;
 						break;
 					}
 				}
@@ -665,7 +663,7 @@ namespace IBM.Data.Prireria
 			XmlNodeList runtimeNodes = runtimeElement.ChildNodes;
 			for (int iDepAssemb = 0; iDepAssemb < runtimeNodes.Count; iDepAssemb++)
 			{
-				bool IBothASMB = false;
+				bool bRedirect_11_20 = false;
 				XmlElement assemblyBindingElement = runtimeNodes[iDepAssemb] as XmlElement;               
 				if (assemblyBindingElement != null && assemblyBindingElement.LocalName.Trim().ToLower() == "assemblybinding")
 				{
@@ -680,7 +678,7 @@ namespace IBM.Data.Prireria
 					{
 						if (appliesTo.StartsWith("v2.0")) 
 						{
-							IBothASMB = true;
+							bRedirect_11_20 = true;
 
 							// Marks that a v2.0 block already exists, so no new v2.0.50727 block
 							// is appended after the loop.
@@ -693,7 +691,7 @@ namespace IBM.Data.Prireria
 							// gets the redirect.
 							if (iFWVersion != 1) 
 							{
-								IBothASMB = true;
+								bRedirect_11_20 = true;
 							}
 							// Marks that a block with empty appliesTo already exists, so no new
 							// default block is appended after the loop.
@@ -723,7 +721,7 @@ namespace IBM.Data.Prireria
 						Log("There are " + daCount + " existing dependentAssembly nodes");
 					}
 					bool bDepNodeFound = false;
-					bool bDepNode7_8Found = false;
+					bool bGenericDepNodeFound = false;
 					for (int iac = 0; iac < daCount; iac++)
 					{
 						XmlElement dependentAssemblyElement = dependentAssemblyList[iac] as XmlElement;
@@ -734,11 +732,11 @@ namespace IBM.Data.Prireria
 							// entry is filled in only with missing pieces: identity, redirect, and
 							// a codeBase that is added or repointed. Elements already there are
 							// never removed.
-							if (string.Compare(depAssemblyName, "IBM.Data.Prireria", true) == 0)
+							if (string.Compare(depAssemblyName, IFXNMPCFGConstants.PROVIDER_NAME, true) == 0)
 							{
-								bDepNode7_8Found = true;
+								bGenericDepNodeFound = true;
 								Log("Found existing dependentAssembly for our generic provider");
-								PopulateDependentAssemblyGeneric(configDoc, dependentAssemblyElement, IBothASMB);
+								PopulateDependentAssemblyGeneric(configDoc, dependentAssemblyElement, bRedirect_11_20);
 							}
 							else if (string.Compare(depAssemblyName, provSpecificIdentityName, true) == 0)
 							{
@@ -761,7 +759,7 @@ namespace IBM.Data.Prireria
 							}
 						}
 					} // done iterating through dependentAssemblies
-					if (bDepNode7_8Found == false) 
+					if (bGenericDepNodeFound == false) 
 					{
 						// Create it if it didn't exist
 
@@ -773,7 +771,7 @@ namespace IBM.Data.Prireria
 						else if ( appliesTo.StartsWith("v2.0")
 								 || appliesTo == string.Empty )
 						{
-							CreateDependentAssemblyGeneric(configDoc, assemblyBindingElement, IBothASMB);
+							CreateDependentAssemblyGeneric(configDoc, assemblyBindingElement, bRedirect_11_20);
 						}
 						else
 						{
@@ -815,7 +813,7 @@ namespace IBM.Data.Prireria
 				// an empty xmlns attribute, since GetAttributeNonCaseSensitive returns an empty
 				// string.
 				newAssemblyBindingElement.SetAttribute("xmlns", "urn:schemas-microsoft-com:asm.v1");
-				newAssemblyBindingElement.SetAttribute("appliesTo", "v2.0.50727");
+				newAssemblyBindingElement.SetAttribute("appliesTo", "v" + IFXNMPCFGConstants.FW20_VERSION);
 				runtimeElement.AppendChild(newAssemblyBindingElement);
 
 				CreateDependentAssemblyGeneric(configDoc, newAssemblyBindingElement, true);
@@ -862,7 +860,7 @@ namespace IBM.Data.Prireria
 
 		void PopulateDependentAssembly(XmlDocument configDoc, XmlElement dependentAssembly, string provIdentityName, string provSpecificVersion, string provSpecificCodebase, string provSpecific11Version)
 		{
-			AddAssemblyIdentity(configDoc, dependentAssembly, provIdentityName, "7c307b91aa13d208", "");
+			AddAssemblyIdentity(configDoc, dependentAssembly, provIdentityName, IFXNMPCFGConstants.PROVIDER_KEY, IFXNMPCFGConstants.PROVIDER_CULTURE);
 
 			// A null 11-version means no bindingRedirect is added, and only the assemblyIdentity
 			// and codeBase are written.
@@ -874,11 +872,11 @@ namespace IBM.Data.Prireria
 		}
 		void PopulateDependentAssemblyGeneric(XmlDocument configDoc, XmlElement dependentAssembly, bool bRedirect_11_20 )
 		{
-			AddAssemblyIdentity(configDoc, dependentAssembly, "IBM.Data.Prireria", "7c307b91aa13d208", "");
+			AddAssemblyIdentity(configDoc, dependentAssembly, IFXNMPCFGConstants.PROVIDER_NAME, IFXNMPCFGConstants.PROVIDER_KEY, IFXNMPCFGConstants.PROVIDER_CULTURE);
 			
 			if (bRedirect_11_20) 
 			{
-				AddBindingRedirect(configDoc, dependentAssembly, "2.81.0.0", "3.0.0.2");
+				AddBindingRedirect(configDoc, dependentAssembly, IFXNMPCFGConstants.PROVIDERV9_GENERIC11, IFXNMPCFGConstants.PROVIDERV9_GENERIC20);
 			}
 		}
 		/// <summary>
@@ -1125,7 +1123,7 @@ namespace IBM.Data.Prireria
 						// This only matches on the specific version when unregistering a level.
 
 						// Here, if uninstalling all, just match on the base assembly name
-						if ( ( _bUninstallAll && identity.StartsWith("IBM.Data.Prireria".ToLower()) )
+						if ( ( _bUninstallAll && identity.StartsWith(IFXNMPCFGConstants.PROVIDER_NAME.ToLower()) )
 							 ||
 							 (string.Compare(identity, provSpecificIdentityName, true) == 0) )
 						{
@@ -1198,7 +1196,7 @@ namespace IBM.Data.Prireria
 						Log("AssemblyIdentity[" + djj + "]="+identity );
 
 						// Just match on the base assembly name "IBM.Data.Prireria"
-						if ( identity.StartsWith("IBM.Data.Prireria".ToLower()) )
+						if ( identity.StartsWith(IFXNMPCFGConstants.PROVIDER_NAME.ToLower()) )
 						{
 							bDone = false;
 							Log(" Removing dependentAssemblyNode for " + identity);
@@ -1306,11 +1304,11 @@ namespace IBM.Data.Prireria
 
 		string GetEnvironmentVariable(string var)
 		{
-			string prireriapath = string.Empty;
+			string value = string.Empty;
 
 			try 
 			{
-				prireriapath = System.Environment.GetEnvironmentVariable(var);
+				value = System.Environment.GetEnvironmentVariable(var);
 			}
 			catch (SecurityException se)
 			{
@@ -1323,7 +1321,7 @@ namespace IBM.Data.Prireria
 				ProgramExit(EXITRC.EXIT_UNABLE_TO_GET_ENV_VAR);
 			}
 
-			return prireriapath;
+			return value;
 		}
 
 		string GetPRIRERIADIR()
@@ -1365,7 +1363,7 @@ namespace IBM.Data.Prireria
 				DirectoryInfo bin = myAssembly.Parent.Parent;
 				if (bin.Exists)
 				{
-					String check2 = bin.FullName + Path.DirectorySeparatorChar + "bin" + Path.DirectorySeparatorChar + "netf20";
+					String check2 = bin.FullName + Path.DirectorySeparatorChar + "bin" + Path.DirectorySeparatorChar + IFXNMPCFGConstants.VER20_DIR;
 					if (System.IO.Directory.Exists(check2))
 					{
 						Log("PRIRERIADIR found via current codebase");
@@ -1398,19 +1396,17 @@ namespace IBM.Data.Prireria
 			{
 				// Build the strong name of the factory type, e.g.
 				// "System.Data.OleDb.OleDbFactory, System.Data, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089"
-				String Str1 = "IBM.Data.Prireria.IfxFactory, ";
-				String Str3 = ", Culture=neutral, PublicKeyToken=";
 				// 110 is just an initial capacity. StringBuilder grows past it if needed.
 				StringBuilder sb = new StringBuilder(110);
-				sb.Append(Str1);
-				sb.Append("IBM.Data.Prireria");
+				sb.Append("IBM.Data.Prireria.IfxFactory, ");
+				sb.Append(IFXNMPCFGConstants.PROVIDER_NAME);
 				sb.Append(", Version=");
-				sb.Append("3.0.0.2");
-				sb.Append(Str3);
-				sb.Append("7c307b91aa13d208");
+				sb.Append(IFXNMPCFGConstants.PROVIDERV9_GENERIC20);
+				sb.Append(", Culture=neutral, PublicKeyToken=");
+				sb.Append(IFXNMPCFGConstants.PROVIDER_KEY);
 				String CSHP_STRONG_NAME = sb.ToString();
 				
-				String invariant = "IBM.Data.Prireria";
+				String invariant = IFXNMPCFGConstants.PROVIDER_NAME;
 				String displayName = "IBM Prireria .NET Data Provider";
 				String description = "IBM Prireria Data Provider for .NET Framework 2.0";
 
@@ -1427,7 +1423,7 @@ namespace IBM.Data.Prireria
 					{
 						if (e.Name.Trim().ToLower() == "system.data" )
 						{
-							systemData = e as XmlElement;
+							systemData = e;
 							break;
 						}
 					}
@@ -1456,7 +1452,7 @@ namespace IBM.Data.Prireria
 					{
 						if (e.LocalName.Trim().ToLower() == "dbproviderfactories")
 						{ 
-							dbProviderFactories = e as XmlElement;
+							dbProviderFactories = e;
 							break;
 						}
 					}
@@ -1507,18 +1503,16 @@ namespace IBM.Data.Prireria
 			{
 				// Build the strong name of the factory type, e.g.
 				// "System.Data.OleDb.OleDbFactory, System.Data, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089"
-				String Str1 = "IBM.Data.Prireria.IfxFactory, ";
-				String Str3 = ", Culture=neutral, PublicKeyToken=";
 				StringBuilder sb = new StringBuilder(110);
-				sb.Append(Str1);
-				sb.Append("IBM.Data.Prireria");
+				sb.Append("IBM.Data.Prireria.IfxFactory, ");
+				sb.Append(IFXNMPCFGConstants.PROVIDER_NAME);
 				sb.Append(", Version=");
-				sb.Append("4.0.0.0");
-				sb.Append(Str3);
-				sb.Append("7c307b91aa13d208");
+				sb.Append(IFXNMPCFGConstants.PROVIDERV9_GENERIC40);
+				sb.Append(", Culture=neutral, PublicKeyToken=");
+				sb.Append(IFXNMPCFGConstants.PROVIDER_KEY);
 				String CSHP_STRONG_NAME = sb.ToString();
 				
-				String invariant = "IBM.Data.Prireria";
+				String invariant = IFXNMPCFGConstants.PROVIDER_NAME;
 				String displayName = "IBM Prireria .NET Data Provider";
 				String description = "IBM Prireria Data Provider for .NET Framework 4.0";
 
@@ -1535,7 +1529,7 @@ namespace IBM.Data.Prireria
 					{
 						if (e.Name.Trim().ToLower() == "system.data" )
 						{
-							systemData = e as XmlElement;
+							systemData = e;
 							break;
 						}
 					}
@@ -1564,7 +1558,7 @@ namespace IBM.Data.Prireria
 					{
 						if (e.LocalName.Trim().ToLower() == "dbproviderfactories")
 						{ 
-							dbProviderFactories = e as XmlElement;
+							dbProviderFactories = e;
 							break;
 						}
 					}
@@ -1627,7 +1621,7 @@ namespace IBM.Data.Prireria
 							if (name != null)
 							{
 								name = name.Trim().ToLower();
-								if ( name.StartsWith("IBM.Data.Prireria".ToLower() ))
+								if ( name.StartsWith(IFXNMPCFGConstants.PROVIDER_NAME.ToLower() ))
 								{
 									bDone = false;
 									Log("Removing DbProviderFactory for " + name);
@@ -1683,7 +1677,7 @@ namespace IBM.Data.Prireria
 		}
 		string BuildProviderSpecificIdentityName(string provLevel)
 		{
-			return "IBM.Data.Prireria." + provLevel;
+			return IFXNMPCFGConstants.PROVIDER_NAME + "." + provLevel;
 		}
 		string BuildProviderSpecificDLLName(string provLevel)
 		{
@@ -1692,7 +1686,7 @@ namespace IBM.Data.Prireria
 		
 		string BuildProviderSpecificVersion11(string provLevel)
 		{
-			return "2.81.0.0";
+			return IFXNMPCFGConstants.PROVIDERV9_GENERIC11;
 		}
 		string BuildProviderSpecificVersion20(string provLevel)
 		{
@@ -1882,7 +1876,7 @@ namespace IBM.Data.Prireria
 			// rgArgs has had the command (this program) sliced off already
 			string flag = string.Empty;
 			string logfile = string.Empty;
-			string infopath = string.Empty;
+			string ifxpath = string.Empty;
 			Log("Process command line arguments");
 
 			try 
@@ -1948,7 +1942,7 @@ namespace IBM.Data.Prireria
 							if (client != null)
 							{
 								i++;
-								infopath = client;
+								ifxpath = client;
 							}
 						}
 						catch (Exception )
@@ -2088,16 +2082,16 @@ namespace IBM.Data.Prireria
 
 			// -ifxpath is used only when registering. It must be an existing directory, or the
 			// process exits before any file is changed.
-			if (_bRegister && infopath != null && infopath != string.Empty)
+			if (_bRegister && ifxpath != null && ifxpath != string.Empty)
 			{
-				DirectoryInfo dir = new DirectoryInfo(infopath);
+				DirectoryInfo dir = new DirectoryInfo(ifxpath);
 				if (dir.Exists)
 				{
-					_PRIRERIADIR = infopath;
+					_PRIRERIADIR = ifxpath;
 				}
 				else
 				{
-					Log("The IFXPATH specified, " + infopath + ", does not exist");
+					Log("The IFXPATH specified, " + ifxpath + ", does not exist");
 					ProgramExit(EXITRC.EXIT_INVALID_PRIRERIADIR_SPECIFIED);
 				}
 			}
